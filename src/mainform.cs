@@ -12,7 +12,7 @@ namespace Ixbezo {
         static readonly string[] Keys = { "performance", "balanced", "ups", "eco" };
         readonly Btn[] modes = new Btn[4];
         readonly ToolStripMenuItem[] items = new ToolStripMenuItem[4];
-        Label card; NotifyIcon tray;
+        Label card; internal NotifyIcon tray;
 
         Label Lab(string text, int x, int y, int w, int h, Font f, Color col) {
             var l = new Label { Text = text, Font = f, ForeColor = col, BackColor = Color.Transparent };
@@ -67,6 +67,11 @@ namespace Ixbezo {
             for (int i = 0; i < 4; i++) items[i].Checked = modes[i].Selected = Store.C.mode == Keys[i];
         }
         void Open() { Show(); WindowState = FormWindowState.Normal; Activate(); }
+        // Mono asks for a visible window whenever it remakes the handle (as the tray start's
+        // ShowInTaskbar change does), so a hidden window is kept hidden here.
+        protected override CreateParams CreateParams {
+            get { var cp = base.CreateParams; if (!Visible) cp.Style &= ~0x10000000; return cp; }
+        }
 
         // Closing the window hides it to the tray and the scenario keeps running; "Вихід" ends the program.
         protected override void OnFormClosing(FormClosingEventArgs e) {
@@ -98,7 +103,7 @@ namespace Ixbezo {
                 cd.Finished += go => { if (go) Engine.Final(k); else Store.Log("cancelled: " + k); };
                 cd.Show();
             }
-            ShowMode(); card.Text = c.sc_on ? Scenario.Describe(c, ol, now) : "Сценарій вимкнено.";
+            ShowMode(); card.Text = Scenario.Describe(c, ol, now);
         }
     }
 }
