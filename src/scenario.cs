@@ -270,9 +270,11 @@ namespace Ixbezo {
             c.sc_countdown = (int)nCount.Value;
             c.sc_final = cbFinal.SelectedIndex == 1 ? "shutdown" : cbFinal.SelectedIndex == 2 ? "hibernate" : cbFinal.SelectedIndex == 3 ? "sleep" : "none";
             // Any save resets the progress flags, so steps already fired for the current outage
-            // can fire again. sc_s1_at is not cleared here; step 1 sets it again before step 2
-            // reads it.
-            c.sc_outage_id = ""; c.sc_s1 = c.sc_s2 = c.sc_s3 = false; c.sc_prev_mode = "";
+            // can fire again. While step 1's mode is in effect (step 2 has not put it back), step 1
+            // and the saved previous mode stay, so that mode is still restored. sc_s1_at is not
+            // cleared here; step 1 sets it again before step 2 reads it.
+            if (!c.sc_s1 || c.sc_s2) { c.sc_outage_id = ""; c.sc_s1 = false; c.sc_prev_mode = ""; }
+            c.sc_s2 = c.sc_s3 = false;
             Store.Save();
             if (close) Close();
         }
