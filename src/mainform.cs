@@ -36,7 +36,7 @@ namespace Ixbezo {
                 b.SetBounds(24 + i * 136, 86, 128, 52); Controls.Add(b); modes[i] = b;
                 b.Click += delegate { Engine.ApplyMode(k, false); ShowMode(); };
                 // The tray menu clicks the button itself, so it works while the window is hidden.
-                items[i] = new ToolStripMenuItem(b.Text, null, delegate { b.PerformClick2(); });
+                items[i] = new ToolStripMenuItem(b.Text, null, delegate { b.RaiseClick(); });
                 menu.Items.Add(items[i]);
             }
             ShowMode();

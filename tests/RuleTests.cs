@@ -79,7 +79,7 @@ namespace Ixbezo.Tests {
                 var got = new List<bool>();
                 var cd = new CountdownForm("сон", 3); cd.Finished += got.Add; cd.Show();
                 Assert.Contains(cd.Controls.OfType<Label>(), l => l.Text == "сон через 10 с");
-                var btn = Find<Btn>(cd, b); btn.PerformClick2(); btn.PerformClick2();
+                var btn = Find<Btn>(cd, b); btn.RaiseClick(); btn.RaiseClick();
                 Assert.Equal(new[] { b != "Скасувати" }, got);
             }
         }

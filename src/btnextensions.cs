@@ -3,9 +3,8 @@ using System.Reflection;
 using System.Windows.Forms;
 
 namespace Ixbezo {
-    internal static class Btn2 {
-        public static void PerformClick2(this Btn b) {
-            // Fire the Click event directly
+    internal static class BtnExtensions {
+        public static void RaiseClick(this Btn b) {
             MethodInfo m = typeof(Control).GetMethod("OnClick",
                 BindingFlags.NonPublic | BindingFlags.Instance);
             // Calls the protected Control.OnClick through reflection, so Click handlers run even
