@@ -126,14 +126,14 @@ namespace Ixbezo {
             big.SetBounds(24, 62, 430, 44); Controls.Add(big);
             sub = new Label { Text = "Збережіть роботу. Дію " + what + " можна скасувати.", ForeColor = Theme.Dim };
             sub.SetBounds(24, 112, 430, 40); Controls.Add(sub);
-            var b1 = new Btn { Text = "Скасувати", Accent = Theme.Green };
-            b1.SetBounds(24, 170, 200, 48); b1.Click += delegate { Finish(false); }; Controls.Add(b1);
-            var b2 = new Btn { Text = "Виконати зараз", Accent = Theme.Pink };
-            b2.SetBounds(240, 170, 216, 48); b2.Click += delegate { Finish(true); }; Controls.Add(b2);
-            Show2(what);
+            var cancel = new Btn { Text = "Скасувати", Accent = Theme.Green };
+            cancel.SetBounds(24, 170, 200, 48); cancel.Click += delegate { Finish(false); }; Controls.Add(cancel);
+            var now = new Btn { Text = "Виконати зараз", Accent = Theme.Pink };
+            now.SetBounds(240, 170, 216, 48); now.Click += delegate { Finish(true); }; Controls.Add(now);
+            ShowLeft(what);
             t = new System.Windows.Forms.Timer(); t.Interval = 1000;
             t.Tick += delegate {
-                left--; Show2(what);
+                left--; ShowLeft(what);
                 // Beeps every second during the last 10 s. A sound failure must not stop the
                 // countdown.
                 if (left <= 10) { try { System.Media.SystemSounds.Exclamation.Play(); } catch (Exception) { } }
@@ -143,7 +143,7 @@ namespace Ixbezo {
             t.Start();
             try { System.Media.SystemSounds.Exclamation.Play(); } catch (Exception) { }
         }
-        void Show2(string what) { big.Text = what + " через " + left + " с"; }
+        void ShowLeft(string what) { big.Text = what + " через " + left + " с"; }
         void Finish(bool go) {
             // done guards against both a click and a tick, or Close re-entering, raising Finished
             // twice. Finished is raised after Close.
@@ -241,8 +241,8 @@ namespace Ixbezo {
             save.SetBounds(24, 634, 170, 42); save.Click += delegate { SaveAll(true); }; Controls.Add(save);
             var plan = new Btn { Text = "Показати план" };
             plan.SetBounds(208, 634, 170, 42); plan.Click += delegate { SaveAll(false); LoadPreview(); }; Controls.Add(plan);
-            var ok = new Btn { Text = "Закрити" };
-            ok.SetBounds(446, 634, 170, 42); ok.Click += delegate { Close(); }; Controls.Add(ok);
+            var close = new Btn { Text = "Закрити" };
+            close.SetBounds(446, 634, 170, 42); close.Click += delegate { Close(); }; Controls.Add(close);
 
             Shown += delegate { LoadPreview(); };
         }
