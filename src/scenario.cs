@@ -6,7 +6,7 @@ using System.Windows.Forms;
 
 namespace Ixbezo {
     // ------------------------------------------------------------------
-    // The decision engine: pure functions
+    // The decision engine: no windows and no I/O; its progress is kept in Cfg
     // ------------------------------------------------------------------
     public static class Scenario {
         public static readonly string[] ModeKeys = { "none", "ups", "eco" };
@@ -84,10 +84,7 @@ namespace Ixbezo {
             var sb = new StringBuilder();
             string day = next.Start.Date == nowKyiv.Date ? "сьогодні"
                 : next.Start.Date == nowKyiv.Date.AddDays(1) ? "завтра" : next.Start.ToString("dd.MM");
-            if (next.Start <= nowKyiv) {
-                sb.Append("Зараз відключення до " + next.End.ToString("HH:mm") + ". Кроки спрацюють перед наступним.");
-                return sb.ToString();
-            }
+            if (next.Start <= nowKyiv) return "Зараз відключення до " + next.End.ToString("HH:mm") + ". Кроки спрацюють перед наступним.";
             sb.Append("Найближче відключення: " + day + " " + next.Start.ToString("HH:mm") + "–" + next.End.ToString("HH:mm") + ".\n");
             if (c.sc_mode != "none")
                 sb.Append(next.Start.AddMinutes(-c.sc_pre_min).ToString("HH:mm") + "  →  режим «" + ModeName(c.sc_mode) + "»\n");
