@@ -10,8 +10,8 @@ namespace Ixbezo {
     // ------------------------------------------------------------------
     public class MainForm : Form {
         static readonly string[] Keys = { "performance", "balanced", "ups", "eco" };
-        readonly Btn[] modes = new Btn[4];
-        readonly ToolStripMenuItem[] items = new ToolStripMenuItem[4];
+        readonly Btn[] modes = new Btn[Keys.Length];
+        readonly ToolStripMenuItem[] items = new ToolStripMenuItem[Keys.Length];
         Label card; internal NotifyIcon tray;
 
         Label Lab(string text, int x, int y, int w, int h, Font f, Color col) {
@@ -30,7 +30,7 @@ namespace Ixbezo {
             Lab("Режим комп'ютера зараз:", 24, 56, 540, 24, Theme.F(10), Theme.Dim);
             var menu = new ContextMenuStrip();
             Color[] acc = { Theme.Pink, Theme.Cyan, Theme.Amber, Theme.Green };
-            for (int i = 0; i < 4; i++) {
+            for (int i = 0; i < Keys.Length; i++) {
                 string k = Keys[i];
                 var b = new Btn { Text = Scenario.ModeName(k), Accent = acc[i] };
                 b.SetBounds(24 + i * 136, 86, 128, 52); Controls.Add(b); modes[i] = b;
@@ -64,7 +64,7 @@ namespace Ixbezo {
         }
 
         void ShowMode() {
-            for (int i = 0; i < 4; i++) items[i].Checked = modes[i].Selected = Store.C.mode == Keys[i];
+            for (int i = 0; i < Keys.Length; i++) items[i].Checked = modes[i].Selected = Store.C.mode == Keys[i];
         }
         void Open() { Show(); WindowState = FormWindowState.Normal; Activate(); }
         // Mono asks for a visible window whenever it remakes the handle (as the tray start's
